@@ -10,7 +10,7 @@ using WixToolset.Dtf.WindowsInstaller;
 
 namespace WeldaRel
 {
-  public class CustomActions
+  public partial class CustomActions
   {
     #region Win32 Imports
 
@@ -341,7 +341,8 @@ namespace WeldaRel
       installed = false;
       try
       {
-        StringBuilder sb = new StringBuilder();
+        // 39 characters fit a braced product code (38) and its terminator.
+        StringBuilder sb = new StringBuilder(39);
         // Only index 0 is asked for: one related product is enough to count as installed.
         UInt32 ret = MsiEnumRelatedProducts(upgradeCode, 0, 0, sb);
         session.Log("enum products returned value " + ret.ToString());
@@ -413,18 +414,6 @@ namespace WeldaRel
 
         break;
       }
-    }
-  }
-
-  public static class Tools
-  {
-    public static string NormalizePath(string path)
-    {
-      // Doubled backslashes are collapsed, the string is resolved through Uri and GetFullPath, and
-      // trailing separators are trimmed. For example "C:\\Program Files\\App\\" gives "C:\Program
-      // Files\App". A relative path makes Uri throw UriFormatException.
-      return Path.GetFullPath(new Uri(path.Replace(@"\\", @"\")).LocalPath)
-                 .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
     }
   }
 }

@@ -3,22 +3,9 @@ using System.Diagnostics;
 
 namespace MySql.Installer.Core.Classes
 {
-  public sealed class MySQLTaskScheduler
+  public sealed partial class MySQLTaskScheduler
   {
     public const string SCHEDULED_TASK_NAME = @"\MySQL\Installer\ManifestUpdate";
-
-    #region Public Methods
-
-    /// <summary>
-    /// Deletes the task.
-    /// </summary>
-    public static bool DeleteTask(string taskName)
-    {
-      // True only when schtasks printed some output and wrote nothing to standard error.
-      return RunSchTasks($"/DELETE /F /TN {taskName}").Length > 0 && _currentError.Length == 0;
-    }
-
-    #endregion Public Methods
 
     #region Private Methods
 
