@@ -72,9 +72,8 @@ void *FindFirstFile(const uint16_t *lpFileName, WIN32_FIND_DATAW *data)
     for (; name[i] && name[i] != '/' && name[i] != '\\' && i < 259; i++)
         data->cFileName[i] = name[i];
 
-    WIN32_FIND_DATAW *handle = malloc(sizeof *handle);
-    if (handle != NULL)
-        *handle = *data;
+    /* The handle holds nothing: only one entry is ever found, and FindClose frees it. */
+    void *handle = malloc(1);
     return handle != NULL ? handle : INVALID_HANDLE_VALUE;
 }
 
