@@ -73,24 +73,34 @@ public class FileActionsTests : IDisposable
         File.WriteAllText(Path.Combine(Make("v/data/Temp/keep"), "file"), "");
         Directory.CreateSymbolicLink(Path.Combine(temp, "link"), outside);
         Directory.CreateSymbolicLink(Path.Combine(temp, "keep/inner"), other);
+        Directory.CreateSymbolicLink(Path.Combine(temp, "keep/up"), temp);
+        Directory.CreateSymbolicLink(Path.Combine(outside, "beyond"), other);
 
         Assert.Equal(ActionResult.Success, CustomActions.ValidateSymLinks(new Session(root + ",v,data,Temp/")));
         Assert.Equal(new[] { "keep" }, Array.ConvertAll(Directory.GetFileSystemEntries(temp), Path.GetFileName));
         Assert.Equal(new[] { "file" }, Array.ConvertAll(Directory.GetFileSystemEntries(Path.Combine(temp, "keep")), Path.GetFileName));
         Assert.True(Directory.Exists(outside) && Directory.Exists(other));
+        Assert.True(Directory.Exists(Path.Combine(outside, "beyond")));
 
         Assert.Equal(ActionResult.Success, CustomActions.ValidateSymLinks(new Session(root + ",missing,Temp/")));
     }
 
     [Fact]
-    public void GetSymLinksListsDeeperLinksFirstAndNoRealFolder()
+    public void GetSymLinksListsLinksWithoutFollowingThemAndNoRealFolder()
     {
         string top = Make("top"), target = Make("target");
         Make("top/real/sub");
         Directory.CreateSymbolicLink(Path.Combine(target, "inner"), Make("elsewhere"));
         Directory.CreateSymbolicLink(Path.Combine(top, "outer"), target);
 
-        Assert.Equal(new[] { top + "/outer/inner", top + "/outer" }, CustomActions.GetSymLinks(top));
+        Assert.Equal(new[] { top + "/outer" }, CustomActions.GetSymLinks(top));
         Assert.Throws<DirectoryNotFoundException>(() => CustomActions.GetSymLinks(Path.Combine(root, "missing")));
+    }
+
+    [Fact]
+    public void NormalizePathKeepsRootsAndSharesWhole()
+    {
+        Assert.Equal("/", Tools.NormalizePath("/"));
+        Assert.EndsWith(@"\\server\share", Tools.NormalizePath(@"\\server\share"));
     }
 }

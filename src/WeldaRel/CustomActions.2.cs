@@ -28,9 +28,11 @@ namespace WeldaRel
                 string tname = @"\MySQL\Installer\ManifestUpdate";
                 // CustomActionData holds the full command line the task will run.
                 string ttf = session.CustomActionData.ToString();
-                // The boolean result is ignored, so a failed creation is still logged as success
-                // and the action returns Success.
-                MySQLTaskScheduler.ScheduleTask(tname, ttf, "DAILY", "00:00");
+                if (!MySQLTaskScheduler.ScheduleTask(tname, ttf, "DAILY", "00:00"))
+                {
+                    session.Log("Failed to create scheduled task: " + MySQLTaskScheduler.CurrentError);
+                    return ActionResult.Failure;
+                }
                 session.Log("Scheduled task successfully craeted.");
             }
             catch (Exception ex)

@@ -123,21 +123,22 @@ namespace WeldaRel
       List<string> result = new List<string>();
       DirectoryInfo parentDirectory = new DirectoryInfo(path);
 
+      // A symlink is listed but not followed, so a link cycle ends and the links found in its
+      // target, outside the examined folder, are left alone.
+      if (PathIsSymLink(path))
+      {
+        result.Add(path);
+        return result;
+      }
+
       // Recursive list of symlink folders
       foreach (DirectoryInfo child in parentDirectory.EnumerateDirectories())
       {
-        // Child folders are collected before the folder itself is checked, so deeper links come
-        // first in the result.
         List<string> subSymLinks = GetSymLinks(child.FullName);
         if (subSymLinks != null && subSymLinks.Count > 0)
         {
           result.AddRange(subSymLinks);
         }
-      }
-
-      if (PathIsSymLink(path))
-      {
-        result.Add(path);
       }
 
       return result;

@@ -7,11 +7,12 @@ namespace WeldaRel
     {
         public static string NormalizePath(string path)
         {
-            // Collapses doubled backslashes, then goes through Uri to accept file: URLs as well as
-            // plain paths. The trailing separators are trimmed so GetParent returns the real
-            // parent. Example: "C:\\A\\B\\" becomes "C:\A\B".
-            return Path.GetFullPath(new Uri(path.Replace(@"\\", @"\")).LocalPath)
-                       .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // Collapses doubled backslashes, but for the leading one of a share, then goes through
+            // Uri to accept file: URLs as well as plain paths. The trailing separator is trimmed so
+            // GetParent returns the real parent, unless the path is a root.
+            // Example: "C:\\A\\B\\" becomes "C:\A\B".
+            return Path.TrimEndingDirectorySeparator(Path.GetFullPath(new Uri(
+                (path.StartsWith(@"\\") ? @"\" : "") + path.Replace(@"\\", @"\")).LocalPath));
         }
     }
 }

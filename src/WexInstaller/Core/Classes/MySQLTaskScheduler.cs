@@ -115,7 +115,7 @@ namespace WexInstaller.Core.Classes
             psi.UseShellExecute = false;
 
             //lets run the command line tools
-            Process schtasks = new Process();
+            using Process schtasks = new Process();
             schtasks.StartInfo = psi;
             schtasks.Start();
 

@@ -35,7 +35,7 @@ namespace MySql.Installer.Core.Classes
       schTasksInfo.RedirectStandardError = true;
       schTasksInfo.UseShellExecute = false;
 
-      var p = new Process() { StartInfo = schTasksInfo };
+      using var p = new Process() { StartInfo = schTasksInfo };
       p.Start();
 
       // Standard output is read to the end before WaitForExit, so the child process is not left
