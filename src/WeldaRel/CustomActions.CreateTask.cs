@@ -20,15 +20,14 @@ namespace WeldaRel
             {
                 // Keeps the step idempotent: a task left by another related product is reused, not
                 // recreated.
-                if (MySQLTaskScheduler.TaskExists(@"\MySQL\Installer\ManifestUpdate"))
+                if (MySQLTaskScheduler.TaskExists(MySql.Installer.Core.Classes.MySQLTaskScheduler.SCHEDULED_TASK_NAME))
                 {
                     session.Log("Scheduled task already exist.  Exiting.");
                     return ActionResult.Success;
                 }
-                string tname = @"\MySQL\Installer\ManifestUpdate";
                 // CustomActionData holds the full command line the task will run.
-                string ttf = session.CustomActionData.ToString();
-                if (!MySQLTaskScheduler.ScheduleTask(tname, ttf, "DAILY", "00:00"))
+                if (!MySQLTaskScheduler.ScheduleTask(MySql.Installer.Core.Classes.MySQLTaskScheduler.SCHEDULED_TASK_NAME,
+                                                     session.CustomActionData.ToString(), "DAILY", "00:00"))
                 {
                     session.Log("Failed to create scheduled task: " + MySQLTaskScheduler.CurrentError);
                     return ActionResult.Failure;
