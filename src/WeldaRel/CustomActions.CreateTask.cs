@@ -1,12 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Text;
 using WixToolset.Dtf.WindowsInstaller;
-using System.Diagnostics;
 using WexInstaller.Core.Classes;
-using System.Runtime.InteropServices;
 
 namespace WeldaRel
 {

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace MySql.Installer.Core.Classes
 {
     /// <summary>
