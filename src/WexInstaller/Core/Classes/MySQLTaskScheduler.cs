@@ -1,20 +1,17 @@
 using System;
 using System.Diagnostics;
 
-
-/// <summary>
-/// This class uses schtasks.exe commandline to create, delete and query
-/// entries in the Windows Task Scheduler.
-/// </summary>
-/// <remarks>
-/// schtasks.exe was introduced in Windows XP
-/// </remarks>
 namespace WexInstaller.Core.Classes
 {
     /// <summary>
+    /// This class uses schtasks.exe commandline to create, delete and query
+    /// entries in the Windows Task Scheduler.
     /// Static and stateless apart from CurrentError, which every call overwrites, so concurrent
     /// callers would see each other's stderr.
     /// </summary>
+    /// <remarks>
+    /// schtasks.exe was introduced in Windows XP
+    /// </remarks>
     public sealed class MySQLTaskScheduler
     {
         /// <summary>
