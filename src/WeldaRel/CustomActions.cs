@@ -62,12 +62,12 @@ namespace WeldaRel
       // Path parts arrive comma separated and are joined with Path.Combine. For example
       // "C:\,ProgramData,Temp\" gives "C:\ProgramData\Temp\", which becomes "C:\ProgramData\Temp"
       // after the strip below.
-      string[] directory = session.CustomActionData.ToString().Split(new char[] { ',' });
+      string[] pathParts = session.CustomActionData.ToString().Split(new char[] { ',' });
       string path = string.Empty;
 
-      foreach (string dir in directory)
+      foreach (string part in pathParts)
       {
-        path = Path.Combine(path, dir);
+        path = Path.Combine(path, part);
       }
 
       // Strip the trailing backward slash: '\\'
@@ -314,22 +314,22 @@ namespace WeldaRel
 
       // Expected data is "upgradeCode,firstDir,secondDir". The upgrade code is dropped below, and
       // DeleteDirs gets the two folders.
-      string[] dirs = session.CustomActionData.ToString().Split(new[] { ',' });
-      if (dirs.Length != 3)
+      string[] parameters = session.CustomActionData.ToString().Split(new[] { ',' });
+      if (parameters.Length != 3)
       {
         session.Log("Incorrect number of parameters based to function.");
         return ActionResult.Failure;
       }
 
-      session.Log("Checking if product is installed with upgrade code " + dirs[0]);
+      session.Log("Checking if product is installed with upgrade code " + parameters[0]);
       bool installed;
-      ActionResult result = ProductInstalled(session, dirs[0], out installed);
+      ActionResult result = ProductInstalled(session, parameters[0], out installed);
       if (result != ActionResult.Success)
         return result;
       if (installed)
         return ActionResult.NotExecuted;
 
-      List<string> directories = new List<string>(dirs);
+      List<string> directories = new List<string>(parameters);
       directories.RemoveAt(0);
       if (!DeleteDirs(session, directories.ToArray()))
         return ActionResult.Failure;
